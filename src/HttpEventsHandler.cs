@@ -47,8 +47,8 @@ namespace Sellerix.Protocol.Http.Client.EventsHandling
             if (connections == null)
             {
                 throw new ArgumentNullException(
-                    $"Can't use {_configuration} because of missing connections list in it",
-                    nameof(_configuration));
+                    nameof(_configuration),
+                    $"Can't use {_configuration} because of missing connections list in it");
             }
 
             if (connections.Length == 0)
