@@ -1,6 +1,6 @@
 // The library's example: does a Unity game's part. Arguments: the server url, the hub name and one or
 // more event names, one connection each. Each typed line "eventName text" is sent to the hub's
-// Publish; the end of input disposes the handler and exits.
+// Publish; the line "quit" quits as Unity does, and the end of input disposes the handler and exits.
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
@@ -39,34 +39,62 @@ namespace Sellerix.Protocol.Http.Client.EventsHandling.Example
                 new ConsoleEventClient(),
                 loggerFactory.CreateLogger<HttpEventsHandler>());
 
+            var quitting = false;
+            var closedAfterQuit = 0;
             mainLoop.Post(async _ =>
             {
                 try
                 {
                     await handler.ConnectAsync();
-                    foreach (var connection in handler.ConnectionHandlers)
-                    {
-                        Console.WriteLine($"Connection {connection.ConnectionId}: {connection.ConnectionState}");
-                        connection.Reconnecting += c => Console.WriteLine($"Reconnecting {c.ConnectionId}");
-                        connection.Reconnected += c => Console.WriteLine($"Reconnected {c.ConnectionId}");
-                        connection.Closed += c => Console.WriteLine($"Closed {c.ConnectionId}");
-                    }
                 }
                 catch (Exception e)
                 {
                     Console.WriteLine($"Connect failed: {e.Message}");
                 }
 
+                for (var index = 0; index < handler.ConnectionHandlers.Count; index++)
+                {
+                    var connection = handler.ConnectionHandlers[index];
+                    var eventName = configuration.Connections[index].EventName;
+                    Console.WriteLine($"{eventName}: connection {connection.ConnectionId} {connection.ConnectionState}");
+                    connection.Reconnecting += c => Console.WriteLine($"{eventName}: Reconnecting {c.ConnectionId}");
+                    connection.Reconnected += c => Console.WriteLine($"{eventName}: Reconnected {c.ConnectionId}");
+                    connection.Closed += c =>
+                    {
+                        Console.WriteLine($"{eventName}: Closed {c.ConnectionId}");
+                        // After quit, the program exits once every connection is closed.
+                        mainLoop.Post(__ =>
+                        {
+                            if (quitting && ++closedAfterQuit == handler.ConnectionHandlers.Count)
+                            {
+                                mainLoop.Complete();
+                            }
+                        }, null);
+                    };
+                }
+
                 new Thread(() =>
                 {
                     string line;
-                    while ((line = Console.ReadLine()) != null)
+                    while ((line = Console.ReadLine()) != null && line != "quit")
                     {
                         var typed = line;
                         mainLoop.Post(__ => Send(handler, typed), null);
                     }
-                    mainLoop.Post(__ => handler.Dispose(), null);
-                    mainLoop.Complete();
+
+                    if (line == null)
+                    {
+                        mainLoop.Post(__ => handler.Dispose(), null);
+                        mainLoop.Complete();
+                        return;
+                    }
+
+                    // Unity raises quitting on its main thread.
+                    mainLoop.Post(__ =>
+                    {
+                        quitting = true;
+                        UnityEngine.Application.Quit();
+                    }, null);
                 }) { IsBackground = true }.Start();
             }, null);
 

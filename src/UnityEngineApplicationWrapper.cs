@@ -13,7 +13,7 @@ namespace Sellerix.Protocol.Http.Client.EventsHandling
         /// </summary>
         static UnityEngineApplicationWrapper()
         {
-            var applicationType = Type.GetType("UnityEngine.Application");
+            var applicationType = Type.GetType("UnityEngine.Application, UnityEngine");
             if (applicationType == null)
             {
                 return;
