@@ -1,22 +1,19 @@
 using System;
 using Microsoft.Extensions.Logging.Abstractions;
-using Sellerix.SignalR;
 using Sellerix.SignalR.Configuration;
 using Sellerix.SignalR.Configuration.Editor;
 using Xunit;
+using static Sellerix.Protocol.Http.Client.EventsHandling.Tests.TestSupport;
 
 namespace Sellerix.Protocol.Http.Client.EventsHandling.Tests
 {
     public class ArgumentErrorsTests
     {
-        private static readonly Func<SignalRConfigurionDetails, ConnectionHandler> s_factory =
-            details => new ConnectionHandler(new HubConnectionFactory(), NullLogger<ConnectionHandler>.Instance);
-
         [Fact]
         public void CreateMethodsRejectNullArguments()
         {
             var configuration = new SignalRConfiguration();
-            var client = new NullClient();
+            var client = new RecordingClient();
             var logger = NullLogger<HttpEventsHandler>.Instance;
 
             foreach (var create in new Func<IConfiguration, Func<SignalRConfigurionDetails, ConnectionHandler>, IHttpEventClient, HttpEventsHandler>[]
@@ -25,9 +22,9 @@ namespace Sellerix.Protocol.Http.Client.EventsHandling.Tests
                     (c, f, e) => HttpEventsHandler.CreateBoundedToCurrentThread(c, f, e, logger)
                 })
             {
-                Assert.Equal("configuration", Assert.Throws<ArgumentNullException>(() => create(null, s_factory, client)).ParamName);
+                Assert.Equal("configuration", Assert.Throws<ArgumentNullException>(() => create(null, ConnectionHandlerFactory, client)).ParamName);
                 Assert.Equal("connectionHandlerFactory", Assert.Throws<ArgumentNullException>(() => create(configuration, null, client)).ParamName);
-                Assert.Equal("httpEventClient", Assert.Throws<ArgumentNullException>(() => create(configuration, s_factory, null)).ParamName);
+                Assert.Equal("httpEventClient", Assert.Throws<ArgumentNullException>(() => create(configuration, ConnectionHandlerFactory, null)).ParamName);
             }
         }
 
@@ -35,21 +32,12 @@ namespace Sellerix.Protocol.Http.Client.EventsHandling.Tests
         public void ConnectAsyncRejectsConfigurationWithoutConnections()
         {
             var handler = HttpEventsHandler.CreateUnbounded(
-                new SignalRConfiguration(), s_factory, new NullClient(), NullLogger<HttpEventsHandler>.Instance);
+                new SignalRConfiguration(), ConnectionHandlerFactory, new RecordingClient(), NullLogger<HttpEventsHandler>.Instance);
 
             var exception = Assert.Throws<ArgumentNullException>(() => { _ = handler.ConnectAsync(); });
 
             Assert.Equal("_configuration", exception.ParamName);
             Assert.Contains("missing connections list", exception.Message);
-        }
-
-        private class NullClient : IHttpEventClient
-        {
-            public void HandleEvent(byte[] eventData)
-            {
-            }
-
-            public Action GetEventHandlerAction(byte[] eventData) => () => { };
         }
     }
 }
