@@ -116,7 +116,8 @@ namespace Sellerix.Protocol.Http.Client.EventsHandling.Tests
             {
                 SynchronizationContext.SetSynchronizationContext(loop);
                 loop.Run();
-            });
+            })
+            { IsBackground = true };
             thread.Start();
             return loop;
         }
