@@ -35,12 +35,10 @@ namespace Sellerix.Protocol.Http.Client.EventsHandling.Tests
 
         public void Start()
         {
-            var startInfo = new ProcessStartInfo("dotnet") { UseShellExecute = false };
-            foreach (var argument in new[] { Path.Combine(AppContext.BaseDirectory, "EventServer.dll"), "--urls", Url, "--Logging:LogLevel:Default", "Warning" })
+            _process = Process.Start("dotnet", new[]
             {
-                startInfo.ArgumentList.Add(argument);
-            }
-            _process = Process.Start(startInfo);
+                Path.Combine(AppContext.BaseDirectory, "EventServer.dll"), "--urls", Url, "--Logging:LogLevel:Default", "Warning"
+            });
             var uri = new Uri(Url);
             for (var attempt = 0; ; attempt++)
             {
