@@ -49,6 +49,12 @@ namespace Sellerix.Protocol.Http.Client.EventsHandling
                     await StopConnectionUnsafeAsync();
                 }
 
+                // A reconnect that comes after StopConnectionAsync does not connect again.
+                if (reconnecting && _internalState == InternalState.Stoped)
+                {
+                    return; // Cancelled
+                }
+
                 _internalState = reconnecting ? InternalState.Reconnecting : InternalState.Connecting;
 
                 _logger.LogInformation("Starting Connection");
@@ -58,7 +64,17 @@ namespace Sellerix.Protocol.Http.Client.EventsHandling
                 // the start are not missed.
                 connection.On(eventName, action);
 
-                await connection.StartAsync();
+                try
+                {
+                    await connection.StartAsync();
+                }
+                catch
+                {
+                    // A connection that failed to start is disposed, so each failed attempt
+                    // leaves none behind.
+                    (connection as IDisposable)?.Dispose();
+                    throw;
+                }
 
                 if (_internalState == InternalState.Stoped)
                 {
@@ -86,13 +102,14 @@ namespace Sellerix.Protocol.Http.Client.EventsHandling
 
                     Reconnecting?.Invoke(this);
 
-                    // Retries every 500 ms with no limit until a connect succeeds; the next pass
-                    // then sees Connected and leaves the loop.
+                    // Retries every 500 ms with no limit until a connect succeeds or the handler is
+                    // stopped; the next pass then sees Connected or Stoped and leaves the loop.
                     while (true)
                     {
                         try
                         {
-                            if (ConnectionState == ConnectionState.Connected || ConnectionState == ConnectionState.Connecting)
+                            if (_internalState == InternalState.Stoped ||
+                                ConnectionState == ConnectionState.Connected || ConnectionState == ConnectionState.Connecting)
                             {
                                 break;
                             }

@@ -85,9 +85,9 @@ namespace Sellerix.Protocol.Http.Client.EventsHandling
                 return;
             }
 
-            // Stops every handler in parallel; if any stop fails, the returned task faults after
-            // all of them finish.
-            await Task.WhenAll(_connectionHandlers.Select(connectionHandler => connectionHandler.StopConnectionAsync()));
+            // Stops every handler in parallel, skipping slots that no factory call filled; if any
+            // stop fails, the returned task faults after all of them finish.
+            await Task.WhenAll(_connectionHandlers.Select(connectionHandler => connectionHandler?.StopConnectionAsync() ?? Task.CompletedTask));
         }
 
         private void OnQuiting()
@@ -104,6 +104,7 @@ namespace Sellerix.Protocol.Http.Client.EventsHandling
 
         public void Dispose()
         {
+            UnityEngineApplicationWrapper.RemoveQuittingHandler(OnQuiting);
             if (_connectionHandlers == null || _connectionHandlers.Length == 0)
             {
                 return;
@@ -113,8 +114,8 @@ namespace Sellerix.Protocol.Http.Client.EventsHandling
             {
                 // The stop task is not awaited, so Dispose runs while the stop may still be in
                 // progress.
-                connectionHandlers.StopConnectionAsync();
-                connectionHandlers.Dispose();
+                connectionHandlers?.StopConnectionAsync();
+                connectionHandlers?.Dispose();
             });
             // Clearing the array makes later Dispose and StopConnectionAsync calls return at once.
             _connectionHandlers = null;

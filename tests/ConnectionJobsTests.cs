@@ -105,20 +105,30 @@ namespace Sellerix.Protocol.Http.Client.EventsHandling.Tests
         {
             using var server = new EventServerProcess();
             var client = new RecordingClient();
-            using var handler = CreateUnbounded(server.Url, client, "A");
+            using var handler = CreateUnbounded(server.Url, client, "A", "B");
             await handler.ConnectAsync();
             var raised = new ConcurrentQueue<string>();
             handler.ConnectionHandlers[0].Reconnecting += _ => raised.Enqueue("Reconnecting");
             handler.ConnectionHandlers[0].Reconnected += _ => raised.Enqueue("Reconnected");
+            var stopped = (ConnectionHandler)handler.ConnectionHandlers[1];
+            var raisedByStopped = new ConcurrentQueue<string>();
+            stopped.Reconnecting += _ => raisedByStopped.Enqueue("Reconnecting");
+            stopped.Reconnected += _ => raisedByStopped.Enqueue("Reconnected");
 
             server.Stop();
-            await WaitUntil(() => raised.Count == 1);
+            await WaitUntil(() => raised.Count == 1 && raisedByStopped.Count == 1);
+            // A connection stopped while its reconnect loop retries must stay stopped.
+            await stopped.StopConnectionAsync();
             server.Start();
             await WaitUntil(() => raised.Count == 2);
             await handler.Publish("A", 1);
 
             Assert.Equal(new[] { "Reconnecting", "Reconnected" }, raised);
             await WaitUntil(() => client.Handled.Count == 1);
+            // Both loops retry every 500 ms, so a wrong reconnect would have happened by now.
+            await Task.Delay(1000);
+            Assert.Equal(new[] { "Reconnecting" }, raisedByStopped);
+            Assert.Equal(ConnectionState.Disconnected, stopped.ConnectionState);
         }
 
         [Fact]

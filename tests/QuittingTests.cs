@@ -8,8 +8,8 @@ using static Sellerix.Protocol.Http.Client.EventsHandling.Tests.TestSupport;
 namespace Sellerix.Protocol.Http.Client.EventsHandling.Tests
 {
     /// <summary>
-    /// Every HttpEventsHandler registers with the static quitting event until a quit, so a quit
-    /// here must not run beside the other tests.
+    /// Every HttpEventsHandler registers with the static quitting event until a quit or its
+    /// Dispose, so a quit here must not run beside the other tests.
     /// </summary>
     [CollectionDefinition(nameof(QuittingTests), DisableParallelization = true)]
     [Collection(nameof(QuittingTests))]
