@@ -110,12 +110,12 @@ namespace Sellerix.Protocol.Http.Client.EventsHandling
                 return;
             }
 
-            Array.ForEach(_connectionHandlers, connectionHandlers =>
+            Array.ForEach(_connectionHandlers, connectionHandler =>
             {
                 // The stop task is not awaited, so Dispose runs while the stop may still be in
                 // progress.
-                connectionHandlers?.StopConnectionAsync();
-                connectionHandlers?.Dispose();
+                connectionHandler?.StopConnectionAsync();
+                connectionHandler?.Dispose();
             });
             // Clearing the array makes later Dispose and StopConnectionAsync calls return at once.
             _connectionHandlers = null;
