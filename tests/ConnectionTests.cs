@@ -12,11 +12,11 @@ using static Sellerix.Protocol.Http.Client.EventsHandling.Tests.TestSupport;
 
 namespace Sellerix.Protocol.Http.Client.EventsHandling.Tests
 {
-    public class ConnectionJobsTests : IClassFixture<EventServerProcess>
+    public class ConnectionTests : IClassFixture<EventServerProcess>
     {
         private readonly EventServerProcess _server;
 
-        public ConnectionJobsTests(EventServerProcess server) => _server = server;
+        public ConnectionTests(EventServerProcess server) => _server = server;
 
         [Fact]
         public async Task EachEventReachesTheClientOnlyThroughTheConnectionSubscribedToIt()
